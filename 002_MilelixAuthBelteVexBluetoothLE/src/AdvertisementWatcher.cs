@@ -70,7 +70,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             // No handler can be subscribed yet, so the change event raised here reaches no one.
             LocalName                      = args.Advertisement.LocalName;
             ServiceUuid                    = serviceUuid;
-            AdvertisementType              = args.AdvertisementType;
+            AdvertisementType              = (BLEAdvertisementType)args.AdvertisementType;
             RawSignalStrengthInDBm         = args.RawSignalStrengthInDBm;
             Timestamp                      = args.Timestamp;
             UuidType                       = uuidType;
@@ -254,9 +254,9 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                     var device = BLEDeviceUtil.GetBLEDevice(args.BluetoothAddress);
                     if (device == null) return;
 
-                    // Overflow matches are tagged ServiceData128 and carry DistributedUuid instead
+                    // Overflow matches are tagged OverflowArea and carry DistributedUuid instead
                     // of an advertised UUID.
-                    AdvertisementData data = new AdvertisementData(args, device, serviceUuid, found ? ServiceUUIDType.ServiceUUID : ServiceUUIDType.ServiceData128);
+                    AdvertisementData data = new AdvertisementData(args, device, serviceUuid, found ? ServiceUUIDType.ServiceUUID : ServiceUUIDType.OverflowArea);
 
                     this.Received?.Invoke(this, data);
 

@@ -273,7 +273,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 relatedSeq,
                 new GattWriteReportResult
                 {
-                    ResultType = resultType == 0x01 ? GattWriteReportResultTypes.Ack : GattWriteReportResultTypes.Nack,
+                    ResultType = resultType == 0x01 ? GattWriteReportResultTypes.Success : GattWriteReportResultTypes.Error,
                     ErrorCode = errorCode
                 });
         }
