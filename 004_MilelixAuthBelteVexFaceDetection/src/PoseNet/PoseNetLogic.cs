@@ -1,4 +1,3 @@
-using AForge.Video;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -14,7 +13,7 @@ namespace Milelix.Auth.BelteVex.FaceDetection.PoseNet
     public class PoseNetLogic
     {
         private readonly MlDotNet _mlDotNet;
-        private readonly string _modelPath = ($"./model-mobilenet_v1_101_{Parameters.WIDTH}x{Parameters.HEIGHT}.pb");
+        private readonly string _modelPath = ($"./model-mobilenet_v1_101_{Parameters.WIDTH}x{Parameters.HEIGHT}.onnx");
 
         public PoseNetLogic()
         {
