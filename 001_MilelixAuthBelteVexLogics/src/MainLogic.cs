@@ -61,7 +61,7 @@ namespace Milelix.Auth.BelteVex.Logics
         private TimeSpan lockTimeSpan = TimeSpan.FromSeconds(BeltevexSettingData.DefaultLockTimeSpan);
         private int lockNoAuthCount = BeltevexSettingData.DefaultLockNoAuthCount;
 
-        private DzSetting.RegisteredDeviceData registeredDevice;
+        private RegisteredDeviceData registeredDevice;
         private DateTimeOffset registeredDeviceTimestamp = DateTimeOffset.MinValue;
 
         private MainWindow mainWindow;
@@ -443,7 +443,7 @@ namespace Milelix.Auth.BelteVex.Logics
 
                     if (session == null)
                     {
-                        session = new GattSession(GattSessionType.LeSecureConnectionsOnly, address, Watcher.DistributedUuid, true);
+                        session = new GattSession(GattSessionType.WatchingSmartphone, address, Watcher.DistributedUuid, true);
                         session.AuthStatusResponseReceived += (sender, args) =>
                         {
                             var rc = AuthStatusResponseReceived(sender.BluetoothAddress, args.UserUuid, args.AllowAutoLogin);
@@ -633,7 +633,7 @@ namespace Milelix.Auth.BelteVex.Logics
         {
             try
             {
-                _ = Process.Start(onlineHelp);
+                _ = Process.Start(new ProcessStartInfo(onlineHelp) { UseShellExecute = true });
             }
             catch (Exception e)
             {
@@ -695,6 +695,7 @@ namespace Milelix.Auth.BelteVex.Logics
         {
             try
             {
+                faceDetectionLogic.SaveCaptureImage(CaptureSaveTrigger.Manual);
             }
             catch (Exception e)
             {
