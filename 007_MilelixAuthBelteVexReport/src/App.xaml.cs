@@ -41,7 +41,7 @@ namespace Milelix.Auth.BelteVex.Report
             var fileLogger = new FileLogger
             {
                 FilePath = @"C:\BelteVex\{yyyyMMdd}_BelteVex.Report.info.log",
-                OutputLevel = ErrorLevel.Info,
+                OutputLevel = ErrorLevel.Information,
                 LogRotationSpan = TimeSpan.FromDays(7)
             };
             Logger.AddLogger(fileLogger); // infoログ追加

@@ -1,4 +1,5 @@
 using System.Windows;
+using Milelix.Auth.BelteVex.InitialSetting.ViewModels;
 
 namespace Milelix.Auth.BelteVex.InitialSetting
 {
@@ -13,6 +14,7 @@ namespace Milelix.Auth.BelteVex.InitialSetting
         public MainWindow()
         {
             InitializeComponent();
+            Loaded += (sender, args) => ((MainWindowViewModel)DataContext).InitializedCommand.Execute();
         }
     }
 }

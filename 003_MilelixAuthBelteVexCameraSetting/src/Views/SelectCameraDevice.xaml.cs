@@ -1,6 +1,5 @@
 using System.Windows;
-using Milelix.Auth.BelteVex.Common.Exceptions;
-using Milelix.Auth.BelteVex.Common.FaceDetection;
+using Milelix.Auth.BelteVex.CameraSetting.ViewModels;
 using Milelix.Auth.BelteVex.Common.Logger;
 using Milelix.Auth.BelteVex.FaceDetection;
 
@@ -18,6 +17,7 @@ namespace Milelix.Auth.BelteVex.CameraSetting.Views
             // Builds the CameraDevices combo box from XAML; it must run before any member touches
             // that control.
             this.InitializeComponent();
+            this.Closing += (sender, args) => ((MainViewModel)this.DataContext).WindowClosingCommand.Execute();
         }
 
         #endregion

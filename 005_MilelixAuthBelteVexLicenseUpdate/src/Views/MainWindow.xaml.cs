@@ -1,4 +1,5 @@
 using System.Windows;
+using Milelix.Auth.BelteVex.LicenseUpdater.ViewModels;
 
 namespace Milelix.Auth.BelteVex.LicenseUpdater.Views
 {
@@ -13,6 +14,8 @@ namespace Milelix.Auth.BelteVex.LicenseUpdater.Views
         public MainWindow()
         {
             InitializeComponent();
+            // 表示されてからライセンスの読み込みや取り込みを行う
+            ContentRendered += (sender, args) => ((MainWindowViewModel)DataContext).InitializedCommand.Execute();
         }
     }
 }

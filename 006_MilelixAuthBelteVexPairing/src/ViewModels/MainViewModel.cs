@@ -374,7 +374,7 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                 notifyTaskSource = new TaskCompletionSource<bool>();
 
                 Logger.Info($"[{model.BluetoothAddress:x12}] GATT Session 開始");
-                session = new GattSession(GattSessionType.SmatrphoneServer, model.BluetoothAddress, model.DistributedUuid, true);
+                session = new GattSession(GattSessionType.DiviceRegistration, model.BluetoothAddress, model.DistributedUuid, true);
                 
                 if (!await session.StartAsync())
                 {
@@ -478,8 +478,8 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                         message = "デバイス登録に失敗しました。\r\nスマートフォン側のDZ Passを「設定」の「デバイス登録」画面を表示した状態で再度お試しください。";
                     }
                     break;
-                case GattWriteReportResultTypes.Unknown:
-                case GattWriteReportResultTypes.Fail:
+                case GattWriteReportResultTypes.Timeout:
+                case GattWriteReportResultTypes.Failed:
                     message = "デバイス登録に失敗しました。\r\nWindowsとスマートフォン側のBluetooth設定をOFF/ONにしてから再度お試しください。";
                     break;
             }
@@ -638,9 +638,9 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
         {
             try
             {
-                // On .NET Framework, Process.Start with a URL opens the default browser. Failures,
-                // such as no registered handler, are caught and reported.
-                System.Diagnostics.Process.Start(onlineHelp);
+                // Starting through the shell opens the URL in the default browser. Failures, such
+                // as no registered handler, are caught and reported.
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(onlineHelp) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Milelix.Auth.BelteVex.BluetoothLE;
 using Milelix.Auth.BelteVex.Common.Logger;
+using AesGcm = Milelix.Auth.BelteVex.BluetoothLE.AesGcm;
 
 namespace Milelix.Auth.BelteVex.Report.Logics
 {

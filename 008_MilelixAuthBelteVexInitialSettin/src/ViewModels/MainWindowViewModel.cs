@@ -98,9 +98,8 @@ namespace Milelix.Auth.BelteVex.InitialSetting.ViewModels
         {
             try
             {
-                // A URL works here because .NET Framework starts processes through the shell by
-                // default, which opens the default browser.
-                Process.Start(UrlAppInstall);
+                // Starting through the shell opens the URL in the default browser.
+                Process.Start(new ProcessStartInfo(UrlAppInstall) { UseShellExecute = true });
             }
             catch
             {
