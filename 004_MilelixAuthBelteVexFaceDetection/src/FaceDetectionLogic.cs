@@ -153,8 +153,17 @@ namespace Milelix.Auth.BelteVex.FaceDetection
                 {
                     return;
                 }
-                // モデルは最初に必要になったときに読み込む
-                poseNetLogic ??= new PoseNetLogic();
+                // モデルは最初に必要になったときに読み込む。読み込めなければカメラを止める
+                try
+                {
+                    poseNetLogic ??= new PoseNetLogic();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error($"顔検出モデルを読み込めません ({e.Message})");
+                    StopCameraDevice("顔検出モデルなし");
+                    return;
+                }
                 var (present, peeping) = poseNetLogic.ExecPose(frame.Bitmap);
                 Judge(present, peeping, DateTimeOffset.Now);
             }
