@@ -33,14 +33,14 @@ namespace Milelix.Auth.BelteVex.Common.Logger
             var path = GetFilePath(time);
             try
             {
-                var directory = Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(directory))
-                {
-                    Directory.CreateDirectory(directory);
-                }
-                // 日付が変わって出力先が変わったときに古いファイルを削除する
+                // 日付が変わって出力先が変わったときに、フォルダを用意して古いファイルを削除する
                 if (path != currentPath)
                 {
+                    var directory = Path.GetDirectoryName(path);
+                    if (!string.IsNullOrEmpty(directory))
+                    {
+                        Directory.CreateDirectory(directory);
+                    }
                     currentPath = path;
                     DeleteOldFiles(time);
                 }
