@@ -105,6 +105,9 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(DeviceId)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(InformationName)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsPaired)));
+            // Name and IsValidName are derived from these values, so their changes are raised too.
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Name)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsValidName)));
             return true;
         }
     }
@@ -225,6 +228,9 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 Watcher.Stopped += (BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementWatcherStoppedEventArgs args) =>
                 {
                     Logger.Info($"BluetoothLEAdvertisementWatcher 停止 ({this.Watcher.GetHashCode()})");
+                    // A watcher aborted by the system (e.g. the radio switched off) is no longer
+                    // running, so a later Start must be able to begin a new one.
+                    if (args.Error != BluetoothError.Success) processing = false;
                 };
                 Watcher.ScanningMode = BluetoothLEScanningMode.Active;
                 Watcher.Received += (BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args) =>
@@ -354,6 +360,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             catch (Exception ex)
             {
                 Logger.Error($"Watcher 開始時に例外発生 {ex}");
+                processing = false;
                 return -1;
             }
             await Task.Delay(TimeSpan.FromSeconds(duration));

@@ -211,19 +211,20 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 {
                     try
                     {
-                        // Accepting without comparison; the PIN is only passed to the callback for
-                        // display or logging.
-                        args.Accept();
+                        // The pairing is accepted only when the callback confirms that the PIN
+                        // matches the one shown on the device; without a callback it is refused.
+                        if (callback?.Invoke(bluetoothAddress, args.Pin) == true)
+                        {
+                            args.Accept();
+                        }
 
-                        callback?.Invoke(bluetoothAddress, args.Pin);
-
-                        source.SetResult(true);
+                        source.TrySetResult(true);
                     }
                     catch (Exception exception)
                     {
                         Logger.Error(exception.ToString());
 
-                        source.SetCanceled();
+                        source.TrySetCanceled();
                     }
                 }
                 // The handler must be attached before PairAsync starts, otherwise the PIN request
@@ -234,10 +235,11 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                     var result = await device.DeviceInformation.Pairing.Custom.PairAsync(
                         DevicePairingKinds.ConfirmPinMatch);
 
-                    // On Failed, waits for the PairingRequested handler to finish; if it never
-                    // fires, this await does not return.
+                    // On Failed, the source is completed here unless the PairingRequested handler
+                    // already did, so this await also returns when no PIN request ever came.
                     if (result.Status == DevicePairingResultStatus.Failed)
                     {
+                        source.TrySetResult(false);
                         await source.Task;
                     }
 
@@ -290,9 +292,10 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
         #region デリゲート
 
         /// <summary>
-        /// Receives the address being paired and the PIN to confirm.
+        /// Receives the address being paired and the PIN to confirm, and returns true only when the
+        /// user has confirmed that the PIN matches the one shown on the device.
         /// </summary>
-        public delegate void PairingRequestCallback(UInt64 bluetoothAddress, string pin);
+        public delegate bool PairingRequestCallback(UInt64 bluetoothAddress, string pin);
 
         #endregion デリゲート
     }

@@ -249,8 +249,10 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
 
             /// <summary>
             /// タスク終了した処理結果を返す
+            /// Continuations run asynchronously, so completing it under the lock on the timer
+            /// thread does not run the awaiter there.
             /// </summary>
-            public TaskCompletionSource<GattWriteReportResult> TaskSource { get; set; } = new TaskCompletionSource<GattWriteReportResult>();
+            public TaskCompletionSource<GattWriteReportResult> TaskSource { get; set; } = new TaskCompletionSource<GattWriteReportResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
         #endregion インナークラス
     }

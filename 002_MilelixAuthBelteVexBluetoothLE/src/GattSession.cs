@@ -84,6 +84,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 if (!semaphore.WaitOne(10000))
                 {
                     Common.Logger.Logger.Warning($"[{BluetoothAddress:x12}] (SessionStart) GATT 通信が開始できません");
+                    semaphore.Dispose();
                     return false;
                 }
             }
@@ -101,6 +102,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 if (!notifyCharacteristics.Characteristics.Any())
                 {
                     Common.Logger.Logger.Warning($"[{BluetoothAddress:x12}] (SessionStart) Notify 用の Characteristics が取得できません (Status : {notifyCharacteristics.Status}, ProtocolError : {notifyCharacteristics.ProtocolError})");
+                    gattService.Dispose();
                     return false;
                 }
                 _notifyCharacteristic = notifyCharacteristics.Characteristics.First();
@@ -109,6 +111,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 if (!writeCharacteristics.Characteristics.Any())
                 {
                     Common.Logger.Logger.Warning($"[{BluetoothAddress:x12}] (SessionStart) Write 用の Characteristics が取得できません (Status : {writeCharacteristics.Status}, ProtocolError : {writeCharacteristics.ProtocolError})");
+                    gattService.Dispose();
                     return false;
                 }
                 _writeCharacteristic = writeCharacteristics.Characteristics.First();
@@ -148,6 +151,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             finally
             {
                 semaphore.Release();
+                semaphore.Dispose();
             }
         }
 
@@ -426,6 +430,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 if (!semaphore.WaitOne(10000))
                 {
                     Common.Logger.Logger.Warning($"[{BluetoothAddress:x12}] (Write) Semaphore が取得できません");
+                    semaphore.Dispose();
                     return new GattWriteReportResult { ResultType = GattWriteReportResultTypes.Timeout };
                 }
             }
@@ -449,6 +454,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             finally
             {
                 semaphore.Release();
+                semaphore.Dispose();
             }
 
             return (waitAck || waitNack) ? await sendBuffer.WaitAsync(seq) : new GattWriteReportResult {ResultType = GattWriteReportResultTypes.Success };
@@ -459,12 +465,12 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             _token = token;
             var seq = NextSequenceNumber();
 
-            var pcDeviceNameUnicode = Encoding.UTF8.GetBytes(pcDeviceName).Take(255);
+            var pcDeviceNameUnicode = Encoding.UTF8.GetBytes(pcDeviceName).Take(255).ToArray();
 
             byte[] encryptedPacket = EncryptPacket(
                 new[] { seq, (byte)ControlEventType.RegisterDeviceRequest }
                 .Concat(_token)
-                .Concat(new[] { (byte)pcDeviceName.Length })
+                .Concat(new[] { (byte)pcDeviceNameUnicode.Length })
                 .Concat(pcDeviceNameUnicode)
                 .ToArray());
             if (encryptedPacket == null)
@@ -567,6 +573,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             }
             if (!semaphore.WaitOne(10000))
             {
+                semaphore.Dispose();
                 throw new IOException($"IvFilePath を開けません ({IvFilePath})");
             }
             try
@@ -579,6 +586,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             finally
             {
                 semaphore.Release();
+                semaphore.Dispose();
             }
         }
 
