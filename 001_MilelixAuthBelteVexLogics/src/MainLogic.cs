@@ -336,8 +336,8 @@ namespace Milelix.Auth.BelteVex.Logics
                     return;
                 }
 
-                // processing is set before the device is loaded, and the early return below leaves
-                // it true without any worker loops running.
+                // processing is set before the device is loaded; the early return below clears it
+                // again, so a later Start can begin monitoring once the device file is complete.
                 processing = true;
 
                 // A missing settings file leaves the current or default values in effect.
@@ -345,6 +345,7 @@ namespace Milelix.Auth.BelteVex.Logics
                 if (LoadRegisteredDevice() == false)
                 {
                     Logger.Warning("登録済みデバイス情報の取得に失敗、監視処理を開始できません");
+                    processing = false;
                     return;
                 }
 
