@@ -38,9 +38,9 @@ namespace Milelix.Auth.BelteVex.CameraSetting
 					ShowWindow(process.MainWindowHandle, SW_SHOWNORMAL);
 					SetForegroundWindow(process.MainWindowHandle);
 
-					// Shutdown only requests exit; the rest of this handler, including logger
-					// setup, still runs.
+					// Shutdown only requests exit, so the rest of this handler is skipped.
 					Shutdown();
+					return;
 				}
 			}
 

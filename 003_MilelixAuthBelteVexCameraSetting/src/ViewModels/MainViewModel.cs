@@ -138,7 +138,7 @@ namespace Milelix.Auth.BelteVex.CameraSetting.ViewModels
 
             Logger.Info( string.Format(
                 "設定ファイルの読み込み完了 (LockTimeSpan: {0}, LockNoAuthCount: {1}, CameraDeviceName: {2}, LeaveTimeThreshold: {3})",
-                this.lockTimeSpan, this.lockNoAuthCount, this.cameraDeviceName, FaceDetectionLogic.leave_time_threshold) );
+                this.lockTimeSpan, this.lockNoAuthCount, this.cameraDeviceName, this.leaveTimeThreshold) );
 
             return true;
         }
