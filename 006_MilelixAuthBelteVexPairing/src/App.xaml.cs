@@ -64,6 +64,7 @@ namespace Milelix.Auth.BelteVex.Pairing
                     SetForegroundWindow(process.MainWindowHandle);
                     //起動中のアプリケーションを終了する
                     this.Shutdown();
+                    return;
                 }
             }
 

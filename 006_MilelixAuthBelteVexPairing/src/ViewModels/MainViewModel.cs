@@ -59,6 +59,16 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
         TaskCompletionSource<bool> notifyTaskSource = null;
 
         /// <summary>
+        /// 一覧の走査と変更を排他するロック。UI スレッドでの変更もこのロックの中で行う
+        /// </summary>
+        readonly object lockObject = new object();
+
+        /// <summary>
+        /// StartRefresh の呼び出し回数。前回の呼び出しのループは、これが変わると終了する
+        /// </summary>
+        volatile int refreshGeneration = 0;
+
+        /// <summary>
         /// デバイスが選択されているかどうか
         /// </summary>
         public bool IsSelected
@@ -192,18 +202,19 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
 
             // 削除対象候補抽出用
             ConcurrentDictionary<ulong, DateTimeOffset> lastReceived = new ConcurrentDictionary<ulong, DateTimeOffset>();
-            // One lock guards the list across the scan loop, the advertisement handler and the
-            // timeout loop. lastReceived is new for each StartRefresh call.
-            object lockObject = new object();
+            // lastReceived is new for each StartRefresh call, and generation tells this call's
+            // loops from those of a later call.
+            int generation = ++refreshGeneration;
 
             // Two background loops run here: one scans and adds phones, the other drops stale or
             // duplicate entries. Both end once IsProcessing is true, which pauses scanning during
-            // a registration attempt. ConnectAction calls StartRefresh again afterwards, so
-            // IsProcessing must already be false then.
+            // a registration attempt, or once a later StartRefresh call has begun new loops, as
+            // ConnectAction does afterwards even when Cancel cleared IsProcessing before these
+            // loops saw it set.
             Task.Run(() =>
             {
                 IsSearching.Value = true;
-                while (!IsProcessing.Value)
+                while (!IsProcessing.Value && generation == refreshGeneration)
                 {
                     lock (lockObject)
                     {
@@ -214,7 +225,8 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                             // registered stay listed until the start of the next round.
                             if (!ListViewData[index].IsValidName)
                             {
-                                ListViewData.RemoveOnScheduler(ListViewData[index]);
+                                var invalidModel = ListViewData[index];
+                                ChangeListOnScheduler(() => ListViewData.Remove(invalidModel));
                             }
                         }
                     }
@@ -244,7 +256,7 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
 
                             // 新規デバイス抽出ならば表示追加
                             var model = new BluetoothLEModel(data);
-                            ListViewData.AddOnScheduler(model);
+                            ChangeListOnScheduler(() => ListViewData.Add(model));
                             // x12 writes the address as 12 lowercase hex digits, e.g.
                             // 0x1A2B3C4D5E6F gives "1a2b3c4d5e6f".
                             Logger.Info($"[{data.BluetoothAddress:x12}] リストに追加 ({model.Name})");
@@ -262,20 +274,27 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                     IsBluetoothEnabled.Value = (searchResult != -1 || ListViewData.Count > 0);
                     Task.Delay(1000).Wait();
                 }
-                IsSearching.Value = false;
+                // Loops replaced by a later StartRefresh call leave the new loop's state as it is.
+                if (generation == refreshGeneration)
+                {
+                    IsSearching.Value = false;
+                }
             });
 
             Task.Run(() =>
             {
                 // 最終受信時間を初期化
-                foreach (var item in ListViewData)
+                lock (lockObject)
                 {
-                    // Entries kept from an earlier round have no stamp in this new dictionary.
-                    // Without seeding, TryGetValue would fail and they would never time out.
-                    lastReceived[item.BluetoothAddress] = DateTimeOffset.Now;
+                    foreach (var item in ListViewData)
+                    {
+                        // Entries kept from an earlier round have no stamp in this new dictionary.
+                        // Without seeding, TryGetValue would fail and they would never time out.
+                        lastReceived[item.BluetoothAddress] = DateTimeOffset.Now;
+                    }
                 }
 
-                while (!IsProcessing.Value)
+                while (!IsProcessing.Value && generation == refreshGeneration)
                 {
                     lock (lockObject)
                     {
@@ -295,7 +314,7 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                                 if (now - receivedTime > TimeSpan.FromSeconds(deviceTimeoutSpan))
                                 {
                                     Logger.Info($"[{address:x12}] {deviceTimeoutSpan} 秒間応答が無かったためデバイス一覧から削除します。 ({model.Name})");
-                                    ListViewData.RemoveOnScheduler(model);
+                                    ChangeListOnScheduler(() => ListViewData.Remove(model));
                                 }
                             }
 
@@ -306,7 +325,7 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                                 // one.
                                 if (ListViewData[index2].BluetoothAddress == model.BluetoothAddress)
                                 {
-                                    ListViewData.RemoveOnScheduler(model);
+                                    ChangeListOnScheduler(() => ListViewData.Remove(model));
                                 }
                             }
                         }
@@ -316,6 +335,21 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                     Task.Delay(1000).Wait();
                 }
             });
+        }
+
+        /// <summary>
+        /// 一覧の変更を UI スレッドで、走査と同じロックの中で行う
+        /// </summary>
+        /// <param name="change">一覧の変更処理</param>
+        private void ChangeListOnScheduler(Action change)
+        {
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                lock (lockObject)
+                {
+                    change();
+                }
+            }));
         }
 
         /// <summary>
