@@ -35,6 +35,7 @@ namespace Milelix.Auth.BelteVex.Report
                     ShowWindow(existingProcess.MainWindowHandle, SW_SHOWNORMAL);
                     SetForegroundWindow(existingProcess.MainWindowHandle);
                     Shutdown();
+                    return;
                 }
             }
 

@@ -16,7 +16,7 @@ namespace Milelix.Auth.BelteVex.Report.Logics
     public class MainLogic
     {
         private const string Uri =
-            "http://logs.vendor.example/report/add_log.php";
+            "https://logs.vendor.example/report/add_log.php";
         private const string SupportEmail = "support@vendor.example";
         private const string LogDirectoryPath = "C:\\BelteVex";
         private const string ZipName = "temp.zip";
@@ -41,7 +41,7 @@ namespace Milelix.Auth.BelteVex.Report.Logics
                     archive.CreateEntryFromFile(detailsFilePath, detailsFile);
                 }
             }
-            catch (ArgumentException e)
+            catch (Exception e) when (e is ArgumentException || e is IOException)
             {
                 Logger.Error(e + "zipファイル作成に失敗");
                 MessageBox.Show("zipファイル作成に失敗しました。", "エラー");
@@ -102,7 +102,7 @@ namespace Milelix.Auth.BelteVex.Report.Logics
 
         private static async Task UploadAsync(Stream stream, string name)
         {
-            var filename = DateTime.Now.ToString("yyyyMMddhhmmss") + "_log_" + name + ".dat";
+            var filename = DateTime.Now.ToString("yyyyMMddHHmmss") + "_log_" + name + ".dat";
             var content = new MultipartFormDataContent();
             var streamContent = new StreamContent(stream);
             var header = string.Format("form-data; name=\"{0}\"; filename=\"{1}\"", "log_file",
