@@ -146,7 +146,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
         ~AdvertisementWatcher() { this.Stop();  }
         public Guid BelteVexServiceUuid(IList<Guid> serviceUuids)
         {
-            int prefix = 30;
+            int prefix = ServiceUuidPrefix * 2;
             string rawUuid = ServiceUuid.ToString("N").Substring(0, prefix);
             if (DistributedUuid != Guid.Empty)
             {
@@ -329,10 +329,10 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                     var serviceUuid = this.BelteVexServiceUuid(args.Advertisement.ServiceUuids);
                     if (serviceUuid == Guid.Empty) return;
 
-                    if (BLEDeviceUtil.Exists((args.BluetoothAddress))) return;
+                    if (BLEDeviceUtil.Exists(args.BluetoothAddress)) return;
 
                     // args.BluetoothAddress から BluetoothLEDevice を返す
-                    var device = BLEDeviceUtil.GetBLEDevice((args.BluetoothAddress));
+                    var device = BLEDeviceUtil.GetBLEDevice(args.BluetoothAddress);
                     if (device == null) return;
 
                     var data = new AdvertisementData(args, device, serviceUuid, ServiceUUIDType.ServiceUUID);

@@ -48,32 +48,32 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
 
         public static byte[] EncryptAesGcm(byte[] originalData, byte[] key, byte[] nonce)
         {
-            GcmBlockCipher aesDotNet = new GcmBlockCipher(new AesEngine());
+            GcmBlockCipher cipher = new GcmBlockCipher(new AesEngine());
             AeadParameters aeadParameters = new AeadParameters(
                 new KeyParameter(key), MacBitSize, nonce);
 
             // Init AEAD cipher instance for encryption
-            aesDotNet.Init(true, aeadParameters);
+            cipher.Init(true, aeadParameters);
 
-            byte[] encryptedData = new byte[aesDotNet.GetOutputSize(originalData.Length)];
-            var len = aesDotNet.ProcessBytes(originalData, 0, originalData.Length, encryptedData, 0);
-            aesDotNet.DoFinal(encryptedData, len);
+            byte[] encryptedData = new byte[cipher.GetOutputSize(originalData.Length)];
+            var len = cipher.ProcessBytes(originalData, 0, originalData.Length, encryptedData, 0);
+            cipher.DoFinal(encryptedData, len);
             return encryptedData;
         }
 
         public static byte[] DecryptAesGcm(byte[] encryptedData, byte[] key, byte[] nonce)
         {
-            GcmBlockCipher aesDotNet = new GcmBlockCipher(new AesEngine());
+            GcmBlockCipher cipher = new GcmBlockCipher(new AesEngine());
             AeadParameters aeadParameters = new AeadParameters(
                 new KeyParameter(key), MacBitSize, nonce);
 
             // Init AEAD cipher instance for decryption
-            aesDotNet.Init(false, aeadParameters);
+            cipher.Init(false, aeadParameters);
 
             // Create an empty array for return values
             byte[] decryptedData = new byte[encryptedData.Length - MacBitSize / 8];
-            var len = aesDotNet.ProcessBytes(encryptedData, 0, encryptedData.Length, decryptedData, 0);
-            aesDotNet.DoFinal(decryptedData, len);
+            var len = cipher.ProcessBytes(encryptedData, 0, encryptedData.Length, decryptedData, 0);
+            cipher.DoFinal(decryptedData, len);
             return decryptedData;
         }
     }

@@ -58,26 +58,26 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                     devices.Get();
                     devices.Scope.Options.EnablePrivileges = true;
 
-                    using (var hdds = devices.GetInstances())
+                    using (var entities = devices.GetInstances())
 
                     {
-                        foreach (var o in hdds)
+                        foreach (var o in entities)
                         {
-                            using (var hdd = o)
+                            using (var entity = o)
 
                             {
-                                var id = hdd["DeviceID"].ToString();
+                                var id = entity["DeviceID"].ToString();
                                 // Comparison ignores case because the two sources may differ in
                                 // hex digit casing.
-                                if (hdd["DeviceID"].ToString().ToLower() != deviceId.ToLower())
+                                if (id.ToLower() != deviceId.ToLower())
                                 {
                                     continue;
                                 }
 
                                 // If several entries match, the last one wins; with no match the
                                 // name and manufacturer stay empty.
-                                infoName = hdd["Name"].ToString();
-                                manufacturer = hdd["Manufacturer"].ToString();
+                                infoName = entity["Name"].ToString();
+                                manufacturer = entity["Manufacturer"].ToString();
                             }
                         }
                     }

@@ -126,8 +126,8 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             {
                 // Duplicate keys are logged but still added; SetResult and WaitAsync then only
                 // ever act on the first one.
-                var finded = _sendBuffer.Find(d => d.Key.SequenceEqual(key));
-                if (finded != null)
+                var duplicate = _sendBuffer.Find(d => d.Key.SequenceEqual(key));
+                if (duplicate != null)
                 {
                     Logger.Warning($"キーが重複しています (キー : {key.Join(" ")}, data : {data.Join(" ")})");
                 }

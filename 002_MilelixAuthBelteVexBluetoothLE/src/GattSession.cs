@@ -25,8 +25,8 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
         public ulong BluetoothAddress { get; }
         public event Action<GattSession> Disconnected;
         public event Action<GattSession, RegisterDeviceResponseReceivedEventArgs> RegisterDeviceResponseReceived;
-        public event Func<GattSession, ScreenLockStatusChangeRequestReceivedEventArgs, (bool Registor, string ErrorMsg)> ScreenLockStatusChangeRequestReceived;
-        public event Func<GattSession, CameraStatusChangeRequestReceivedEventArgs, (bool Registor, string ErrorMsg)> CameraStatusChangeRequestReceived;
+        public event Func<GattSession, ScreenLockStatusChangeRequestReceivedEventArgs, (bool SendResponse, string ErrorMsg)> ScreenLockStatusChangeRequestReceived;
+        public event Func<GattSession, CameraStatusChangeRequestReceivedEventArgs, (bool SendResponse, string ErrorMsg)> CameraStatusChangeRequestReceived;
         public event Action<GattSession, AuthStatusResponseReceivedEventArgs> AuthStatusResponseReceived;
 
         private static Guid AutoWindowsSignInServiceUuid = Guid.Parse("BB0FC24B-0300-42FA-AE15-998E1FF0C24A");
@@ -36,7 +36,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
         private static Guid WriteCharacteristicUuid = Guid.Parse("000FC24B-83B5-42FA-AE15-998E1FF0C24A");
 
         private const byte BelteVexCommandVersion = 8;
-        private const bool AllowPlanetext = true;
+        private const bool AllowPlaintext = true;
 
         private const string IvFileSemaphoreName = @"Milelix.Auth.BelteVex_IvFile";
         private const string GattSemaphoreName = @"Milelix.Auth.BelteVex_{bluetoothaddress}";
@@ -162,7 +162,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 case GattSessionType.AutoWindowsSignIn:
                     return await StartGattSessionAsync(AutoWindowsSignInServiceUuid, NotifyCharacteristicUuid, WriteCharacteristicUuid);
 
-                case GattSessionType.DiviceRegistration:
+                case GattSessionType.DeviceRegistration:
                     return await StartGattSessionAsync(DeviceRegistrationServiceUuid, NotifyCharacteristicUuid, WriteCharacteristicUuid);
 
                 case GattSessionType.WatchingSmartphone:
@@ -210,7 +210,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 Common.Logger.Logger.Warning($"取得したデータが短すぎます ({buffer.Length} bytes)");
                 return DateTimeOffset.MinValue;
             }
-            return (DateTimeOffset)DateTimeOffset.FromUnixTimeSeconds(BitConverter.ToUInt32(buffer, 0)).LocalDateTime;
+            return DateTimeOffset.FromUnixTimeSeconds(BitConverter.ToUInt32(buffer, 0)).LocalDateTime;
         }
 
         private void NotifyReceived(GattCharacteristic sender, GattValueChangedEventArgs args)
@@ -318,7 +318,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
         private void ReceiveStatusChangeRequest(byte[] payload)
         {
             //状態番号とペイロード分割
-            var eventno = payload[0];
+            var statusNumber = payload[0];
             var message = payload.Skip(1).ToArray();
 
             string jsonString = null;
@@ -331,16 +331,16 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 //JSONデコード
                 bool result;
                 string errorMsg;
-                switch (eventno)
+                switch (statusNumber)
                 {
                     case (byte)StatusChangeType.ScreenLockStatus:
-                        var sclobj = JsonConvert.DeserializeObject<ScreenLockStatusChangeRequestReceivedEventArgs>(jsonString);
-                        (result, errorMsg) = ScreenLockStatusChangeRequestReceived?.Invoke(this, sclobj) ?? (false, null);
+                        var screenLockRequest = JsonConvert.DeserializeObject<ScreenLockStatusChangeRequestReceivedEventArgs>(jsonString);
+                        (result, errorMsg) = ScreenLockStatusChangeRequestReceived?.Invoke(this, screenLockRequest) ?? (false, null);
                         break;
 
                     case (byte)StatusChangeType.CameraStatus:
-                        var cmobj = JsonConvert.DeserializeObject<CameraStatusChangeRequestReceivedEventArgs>(jsonString);
-                        (result, errorMsg) = CameraStatusChangeRequestReceived?.Invoke(this, cmobj) ?? (false, null);
+                        var cameraRequest = JsonConvert.DeserializeObject<CameraStatusChangeRequestReceivedEventArgs>(jsonString);
+                        (result, errorMsg) = CameraStatusChangeRequestReceived?.Invoke(this, cameraRequest) ?? (false, null);
                         break;
 
                     default:
@@ -352,17 +352,17 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 //変更要求応答送信
                 if (result)
                 {
-                    byte[] responce = string.IsNullOrWhiteSpace(errorMsg) ? message : Encoding.UTF8.GetBytes("{\"error\":\"" + errorMsg + "\"}");
-                    _ = this.SendReportAsync((byte)ReportEventType.StatusChangeResponse, new[] { eventno }.Concat(responce).ToArray()).Result;
+                    byte[] response = string.IsNullOrWhiteSpace(errorMsg) ? message : Encoding.UTF8.GetBytes("{\"error\":\"" + errorMsg + "\"}");
+                    _ = this.SendReportAsync((byte)ReportEventType.StatusChangeResponse, new[] { statusNumber }.Concat(response).ToArray()).Result;
                 }
             }
             catch (ArgumentException)
             {
-                Common.Logger.Logger.Warning($"[{BluetoothAddress:x12}] UTF-8 文字列に変換できません (状態番号 : {eventno:x2}, 変更内容 : {message.Join(" ")})");
+                Common.Logger.Logger.Warning($"[{BluetoothAddress:x12}] UTF-8 文字列に変換できません (状態番号 : {statusNumber:x2}, 変更内容 : {message.Join(" ")})");
             }
             catch (JsonException)
             {
-                Common.Logger.Logger.Error($"[{BluetoothAddress:x12}] JSON の読み込みに失敗しました (状態番号 : {eventno:x2}, 変更内容 : \"{jsonString.Replace("\"", "\\\"")}\")");
+                Common.Logger.Logger.Error($"[{BluetoothAddress:x12}] JSON の読み込みに失敗しました (状態番号 : {statusNumber:x2}, 変更内容 : \"{jsonString.Replace("\"", "\\\"")}\")");
             }
         }
 
@@ -465,13 +465,13 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             _token = token;
             var seq = NextSequenceNumber();
 
-            var pcDeviceNameUnicode = Encoding.UTF8.GetBytes(pcDeviceName).Take(255).ToArray();
+            var pcDeviceNameUtf8 = Encoding.UTF8.GetBytes(pcDeviceName).Take(255).ToArray();
 
             byte[] encryptedPacket = EncryptPacket(
                 new[] { seq, (byte)ControlEventType.RegisterDeviceRequest }
                 .Concat(_token)
-                .Concat(new[] { (byte)pcDeviceNameUnicode.Length })
-                .Concat(pcDeviceNameUnicode)
+                .Concat(new[] { (byte)pcDeviceNameUtf8.Length })
+                .Concat(pcDeviceNameUtf8)
                 .ToArray());
             if (encryptedPacket == null)
             {
@@ -503,12 +503,12 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
 
         //ステータス通知
         //内部向けのみ。
-        internal async Task<GattWriteReportResult> SendReportAsync(byte eventNumver, byte[] payload = null)
+        internal async Task<GattWriteReportResult> SendReportAsync(byte eventNumber, byte[] payload = null)
         {
             var seq = NextSequenceNumber();
 
             byte[] encryptedPacket = EncryptPacket(
-                new[] { seq, eventNumver }
+                new[] { seq, eventNumber }
                 .Concat(payload ?? new byte[0])
                 .ToArray());
 
@@ -604,8 +604,8 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             if (this._encryptFlag)
             {
                 var key = AesGcm.GenerateCommonEncryptKey(this._distributedServiceUuid);
-                var encrypttext = AesGcm.EncryptAesGcm(plaintext, key, nonce);
-                writer.Write(encrypttext);
+                var ciphertext = AesGcm.EncryptAesGcm(plaintext, key, nonce);
+                writer.Write(ciphertext);
                 return memoryStream.ToArray();
             }
             else
@@ -631,7 +631,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             }
             var nonce = reader.ReadBytes(AesGcm.NonceBitSize / 8);
 
-            var encrypttext = reader.ReadBytes((int)(reader.BaseStream.Length - reader.BaseStream.Position));
+            var ciphertext = reader.ReadBytes((int)(reader.BaseStream.Length - reader.BaseStream.Position));
             byte[] plaintext;
 
             if (encryptionFlag)
@@ -639,7 +639,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
                 var key = AesGcm.GenerateCommonEncryptKey(distributedServiceUuid);
                 try
                 {
-                    plaintext = AesGcm.DecryptAesGcm(encrypttext, key, nonce);
+                    plaintext = AesGcm.DecryptAesGcm(ciphertext, key, nonce);
                 }
                 catch (Exception)
                 {
@@ -649,7 +649,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
             }
             else
             {
-                return encrypttext;
+                return ciphertext;
             }
             return plaintext;
         }

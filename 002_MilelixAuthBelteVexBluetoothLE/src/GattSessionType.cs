@@ -14,7 +14,7 @@ namespace Milelix.Auth.BelteVex.BluetoothLE
         /// <summary>
         /// 機器登録型
         /// </summary>
-        DiviceRegistration = 1,
+        DeviceRegistration = 1,
 
         /// <summary>
         /// スマートフォン監視

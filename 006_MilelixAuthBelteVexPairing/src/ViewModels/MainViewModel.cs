@@ -408,7 +408,7 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                 notifyTaskSource = new TaskCompletionSource<bool>();
 
                 Logger.Info($"[{model.BluetoothAddress:x12}] GATT Session 開始");
-                session = new GattSession(GattSessionType.DiviceRegistration, model.BluetoothAddress, model.DistributedUuid, true);
+                session = new GattSession(GattSessionType.DeviceRegistration, model.BluetoothAddress, model.DistributedUuid, true);
                 
                 if (!await session.StartAsync())
                 {
