@@ -118,24 +118,24 @@ namespace Milelix.Auth.BelteVex.Logics
                 {
                     // At most one warning dialog is open at a time; closing it pauses peeping
                     // detection.
-                    if (_confirmDiaglog != null)
+                    if (_confirmDialog != null)
                     {
                         return;
                     }
                     // どんな状態でも警告ダイアログを表示
                     Logger.Info($"{FaceDetectionLogic.peep_time_threshold} 秒以上の覗き見を検知したため、警告ダイアログを表示します");
-                    _confirmDiaglog = new PeepConfirmDialog();
-                    _confirmDiaglog.Closed += (object sender, EventArgs args) =>
+                    _confirmDialog = new PeepConfirmDialog();
+                    _confirmDialog.Closed += (object sender, EventArgs args) =>
                     {
-                        _confirmDiaglog = null;
+                        _confirmDialog = null;
                         faceDetectionLogic.PausePeepingDetectionEvent();
                     };
-                    _confirmDiaglog.Show();
+                    _confirmDialog.Show();
                 });
             };
             faceDetectionLogic.RetryErrorEvent += (_) =>
             {
-                // R01 カメラ用連続リトライ時
+                // カメラ用連続リトライ時
                 Logger.Warning("カメラデバイスが起動できないため、顔検出処理を開始できません。カメラデバイスが利用可能かどうか確認してください。");
                 _ = MessageBox.Show("カメラデバイスが起動できないため、顔検出処理を開始できません。\r\nカメラデバイスが利用可能かどうか確認してください。");
             };
@@ -206,17 +206,17 @@ namespace Milelix.Auth.BelteVex.Logics
             // to 30 seconds of absence.
             if (lockNoAuthCount < 1 || 10 < lockNoAuthCount)
             {
-                // R03 自動ロック条件の範囲チェック
+                // 自動ロック条件の範囲チェック
                 result = $"DZ認証失敗した場合の猶予回数が範囲外です ({lockNoAuthCount} 回)";
             }
             if (lockTimeSpan < 15 || 120 < lockTimeSpan)
             {
-                // R03 自動ロック条件の範囲チェック
+                // 自動ロック条件の範囲チェック
                 result = $"BLE通信できない場合の猶予時間が範囲外です ({lockTimeSpan} 秒)";
             }
             if (leaveTimeThreshold < 1 || 30 < leaveTimeThreshold)
             {
-                // R03 自動ロック条件の範囲チェック
+                // 自動ロック条件の範囲チェック
                 result = $"ユーザ不在の場合の猶予時間が範囲外です ({leaveTimeThreshold} 秒)";
             }
             if (result != null)
@@ -225,9 +225,9 @@ namespace Milelix.Auth.BelteVex.Logics
                 return result;
             }
 
-            this.lockTimeSpan = TimeSpan.FromSeconds((double)lockTimeSpan);
-            this.lockNoAuthCount = (int)lockNoAuthCount;
-            FaceDetectionLogic.leave_time_threshold = (double)leaveTimeThreshold;
+            this.lockTimeSpan = TimeSpan.FromSeconds(lockTimeSpan);
+            this.lockNoAuthCount = lockNoAuthCount;
+            FaceDetectionLogic.leave_time_threshold = leaveTimeThreshold;
 
             // update config file
             SaveSetting();
@@ -554,7 +554,7 @@ namespace Milelix.Auth.BelteVex.Logics
         {
             lock (lockObject)
             {
-                // R01 接続状態でロック画面から解除できる場合の対策
+                // 接続状態でロック画面から解除できる場合の対策
                 LastReceived = DateTimeOffset.Now;
 
                 if (processing)
@@ -690,7 +690,7 @@ namespace Milelix.Auth.BelteVex.Logics
             _aboutWindow.Show();
         }
 
-        private PeepConfirmDialog _confirmDiaglog = null;
+        private PeepConfirmDialog _confirmDialog = null;
 
         public void SaveCaptureImage()
         {
