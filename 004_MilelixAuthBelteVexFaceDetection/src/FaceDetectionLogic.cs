@@ -147,7 +147,7 @@ namespace Milelix.Auth.BelteVex.FaceDetection
             {
                 return;
             }
-            using (var frame = WebCamera.CaptureOnceAsync())
+            using (var frame = WebCamera.CaptureOnce())
             {
                 if (frame == null)
                 {
@@ -267,7 +267,7 @@ namespace Milelix.Auth.BelteVex.FaceDetection
         /// </summary>
         public void SaveCaptureImage(CaptureSaveTrigger trigger)
         {
-            using (var frame = WebCamera.CaptureOnceAsync())
+            using (var frame = WebCamera.CaptureOnce())
             {
                 if (frame == null)
                 {

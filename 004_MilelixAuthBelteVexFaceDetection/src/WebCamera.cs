@@ -97,7 +97,7 @@ namespace Milelix.Auth.BelteVex.FaceDetection
         /// <summary>
         /// 最新のフレームの複製。まだフレームが無ければ null
         /// </summary>
-        public static CaptureResult CaptureOnceAsync()
+        public static CaptureResult CaptureOnce()
         {
             lock (lockObject)
             {

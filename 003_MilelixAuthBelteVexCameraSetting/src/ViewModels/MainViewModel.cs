@@ -203,13 +203,13 @@ namespace Milelix.Auth.BelteVex.CameraSetting.ViewModels
                 }
             }
             // カメラデバイスの検出に失敗した場合は、未使用を表します。
-            var arg_list = Environment.GetCommandLineArgs();
-            var is_initial_settings_mode = arg_list?.Contains(InitialSettingCommandLineOption) ?? false;
+            var commandLineArgs = Environment.GetCommandLineArgs();
+            var isInitialSettingMode = commandLineArgs?.Contains(InitialSettingCommandLineOption) ?? false;
 
             // The "(使用しない)" entry is offered when no camera was found, or whenever the tool is
             // started without --initial-setting. In initial-setting mode with at least one camera,
             // the user must pick a real device.
-            if (this.WebCameraDevices.Count == 0 || !is_initial_settings_mode)
+            if (this.WebCameraDevices.Count == 0 || !isInitialSettingMode)
             {
                 // -1 is not a device number. The selection handler and OkButton treat any negative
                 // index as "none".
@@ -343,7 +343,7 @@ namespace Milelix.Auth.BelteVex.CameraSetting.ViewModels
                             if (this.cameraDeviceOpened && WebCamera.IsOpened())
                             {
                                 // WEB カメラからキャプチャ画像を取得する
-                                result = WebCamera.CaptureOnceAsync();
+                                result = WebCamera.CaptureOnce();
                             }
                         }
 
@@ -359,7 +359,7 @@ namespace Milelix.Auth.BelteVex.CameraSetting.ViewModels
 
                         // 説明 : Task.Run() でスレッド処理しているためループ内でリソース解放を行う
                         using (result)
-                        using (var resizedBitmap = PoseNetLogic.ResizeBitmap(result.Bitmap, 257, 193))
+                        using (var resizedBitmap = PoseNetLogic.ResizeBitmap(result.Bitmap, Parameters.WIDTH, Parameters.HEIGHT))
                         {
                             // Invoke is synchronous, so the bitmap is converted on the UI thread
                             // before the using blocks dispose resizedBitmap and result. Changing

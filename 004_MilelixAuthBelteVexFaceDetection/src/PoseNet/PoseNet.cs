@@ -58,17 +58,16 @@ namespace Milelix.Auth.BelteVex.FaceDetection.PoseNet
             var height = Parameters.HEIGHT / 16 + 1;
             var width = Parameters.WIDTH / 16 + 1;
 
-            var targ_kp_y_id_x_id = (clip(source_keypoint.Item1, height - 1), clip(source_keypoint.Item2, width - 1));
-            var source_keypoint_indicies = targ_kp_y_id_x_id;
+            var source_keypoint_indices = (clip(source_keypoint.Item1, height - 1), clip(source_keypoint.Item2, width - 1));
             // For each cell, channel edge_id holds the y displacement and edge_id + num_edges
             // holds the x displacement.
-            var displaced_point = (source_keypoint.Item1 + displacements[(targ_kp_y_id_x_id.Item1 * width + targ_kp_y_id_x_id.Item2) * (2 * num_edges) + edge_id],
-                source_keypoint.Item2 + displacements[(targ_kp_y_id_x_id.Item1 * width + targ_kp_y_id_x_id.Item2) * (2 * num_edges) + edge_id + num_edges]);
-            var displaced_point_indicies = (clip(displaced_point.Item1, height - 1), clip(displaced_point.Item2, width - 1));
-            var score = scores[(displaced_point_indicies.Item1 * width + displaced_point_indicies.Item2) * num_keypoints + target_keypoint_id];
+            var displaced_point = (source_keypoint.Item1 + displacements[(source_keypoint_indices.Item1 * width + source_keypoint_indices.Item2) * (2 * num_edges) + edge_id],
+                source_keypoint.Item2 + displacements[(source_keypoint_indices.Item1 * width + source_keypoint_indices.Item2) * (2 * num_edges) + edge_id + num_edges]);
+            var displaced_point_indices = (clip(displaced_point.Item1, height - 1), clip(displaced_point.Item2, width - 1));
+            var score = scores[(displaced_point_indices.Item1 * width + displaced_point_indices.Item2) * num_keypoints + target_keypoint_id];
             // Offsets for each cell hold 17 y values followed by 17 x values.
-            var image_coord = (displaced_point_indicies.Item1 * output_stride + offsets[(displaced_point_indicies.Item1 * width + displaced_point_indicies.Item2) * (2 * num_keypoints) + target_keypoint_id],
-                displaced_point_indicies.Item2 * output_stride + offsets[(displaced_point_indicies.Item1 * width + displaced_point_indicies.Item2) * (2 * num_keypoints) + target_keypoint_id + num_keypoints]);
+            var image_coord = (displaced_point_indices.Item1 * output_stride + offsets[(displaced_point_indices.Item1 * width + displaced_point_indices.Item2) * (2 * num_keypoints) + target_keypoint_id],
+                displaced_point_indices.Item2 * output_stride + offsets[(displaced_point_indices.Item1 * width + displaced_point_indices.Item2) * (2 * num_keypoints) + target_keypoint_id + num_keypoints]);
             return (score, image_coord);
         }
 
@@ -253,7 +252,7 @@ namespace Milelix.Auth.BelteVex.FaceDetection.PoseNet
             var scored_parts = build_part_with_score(score_threshold, 1, scores);
             // Highest score first, so the strongest roots claim their area before weaker ones are
             // checked against it.
-            scored_parts.Sort((Comparison<(float, int, (int, int))>)((a, b) => b.Item1.CompareTo(a.Item1)));
+            scored_parts.Sort((a, b) => b.Item1.CompareTo(a.Item1));
 
             var width = Parameters.WIDTH / 16 + 1;
 

@@ -13,7 +13,7 @@ namespace Milelix.Auth.BelteVex.FaceDetection.PoseNet
     public class PoseNetLogic
     {
         private readonly MlDotNet _mlDotNet;
-        private readonly string _modelPath = ($"./model-mobilenet_v1_101_{Parameters.WIDTH}x{Parameters.HEIGHT}.onnx");
+        private readonly string _modelPath = $"./model-mobilenet_v1_101_{Parameters.WIDTH}x{Parameters.HEIGHT}.onnx";
 
         public PoseNetLogic()
         {
