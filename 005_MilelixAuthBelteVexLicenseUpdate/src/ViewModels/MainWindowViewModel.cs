@@ -66,16 +66,16 @@ namespace Milelix.Auth.BelteVex.LicenseUpdater.ViewModels
 
         private void Load()
         {
-            var 日本語表示 = new OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Filter = @"ライセンスファイル(*.dzlicense) | *.dzlicense"
             };
 
             // ShowDialog returns null or false on cancel; both end here with nothing changed.
-            if (!(日本語表示.ShowDialog() ?? false))
+            if (!(dialog.ShowDialog() ?? false))
                 return;
 
-            Update(日本語表示.FileName);
+            Update(dialog.FileName);
         }
 
         private void Update(string fileName)
