@@ -144,19 +144,19 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
         public MainViewModel()
         {
             // 登録ボタンのReactive Property
-            var RegisterButtonFlag = new ReactivePropertySlim<bool>(initialValue: true, mode: ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
+            var registerButtonFlag = new ReactivePropertySlim<bool>(initialValue: true, mode: ReactivePropertyMode.DistinctUntilChanged | ReactivePropertyMode.RaiseLatestValueOnSubscribe);
 
             // 登録ボタンのコマンド
-            PairingCommand = RegisterButtonFlag.ToAsyncReactiveCommand().WithSubscribe(ConnectAction);
+            PairingCommand = registerButtonFlag.ToAsyncReactiveCommand().WithSubscribe(ConnectAction);
 
             // キャンセルボタンのコマンド
             CancelCommand = new ReactiveCommand().WithSubscribe(CancelAction);
 
             // 解除ボタンのコマンド
-            DeleteCommand = RegisterButtonFlag.ToReactiveCommand(initialValue: true).WithSubscribe(DeleteAction);
+            DeleteCommand = registerButtonFlag.ToReactiveCommand(initialValue: true).WithSubscribe(DeleteAction);
 
             // ヘルプのコマンド
-            BrowseOnlineHelpCommand = RegisterButtonFlag.ToReactiveCommand(initialValue: true).WithSubscribe(BrowseOnlineHelpAction);
+            BrowseOnlineHelpCommand = registerButtonFlag.ToReactiveCommand(initialValue: true).WithSubscribe(BrowseOnlineHelpAction);
 
             // リストで選択されているアイテムの変更通知
             SelectedItem.Subscribe(_ => OnPropertyChanged(nameof(IsSelected)));
@@ -457,9 +457,9 @@ namespace Milelix.Auth.BelteVex.Pairing.ViewModels
                 // completion notice below is only logged, because the registration is already
                 // stored.
                 Logger.Info($"[{model.BluetoothAddress:x12}] デバイス登録完了通知送信開始");
-                var result2 = await session.SendRegisterDeviceCompletion();
+                var completionResult = await session.SendRegisterDeviceCompletion();
 
-                if (result2.ResultType != GattWriteReportResultTypes.Success)
+                if (completionResult.ResultType != GattWriteReportResultTypes.Success)
                 {
                     // デバイス登録完了通知失敗
                     Logger.Warning($"[{model.BluetoothAddress:x12}] デバイス登録完了通知の送信に失敗しました。");
